@@ -35,13 +35,6 @@ using NinjaTrader.NinjaScript;
 
 namespace NinjaTrader.NinjaScript
 {
-    public enum EvriVikSensitivity
-    {
-        Precise,
-        Normal,
-        High
-    }
-
     public enum EvriVikReconTablePosition
     {
         TopLeft,
@@ -55,6 +48,22 @@ namespace NinjaTrader.NinjaScript
         Normal,
         Small,
         Large
+    }
+
+    public enum EvriVikMTFPeriodType
+    {
+        Minute,
+        Day,
+        Week,
+        Month
+    }
+
+    public enum EvriVikPulseTablePosition
+    {
+        TopLeft,
+        TopRight,
+        BottomLeft,
+        BottomRight
     }
 }
 
@@ -247,7 +256,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         srMaxAge = 150;
                         break;
                         
-                    case EvriVikSensitivity.Precise:
+                    case EvriVikSensitivity.Low:
                         // Slower/more selective settings (position, swing trading)
                         momLength = 26;
                         momSmoothing = 5;

@@ -83,7 +83,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 switch (Sensitivity)
                 {
-                    case EvriVikSensitivity.Smooth:
+                    case EvriVikSensitivity.Low:
                         momLength = 26;
                         smoothing = 5;
                         baselineLen = 50;

@@ -773,4 +773,23 @@ namespace NinjaTrader.NinjaScript.Indicators
         public int Period { get; set; }
         #endregion
     }
+
+    // Factory methods for the helper indicators: the same input and period give the same instance.
+    public partial class Indicator
+    {
+        public ATR ATR(int period)
+        {
+            return CacheIndicator(new ATR() { Period = period }, Input);
+        }
+
+        public SMA SMA(ISeries<double> input, int period)
+        {
+            return CacheIndicator(new SMA() { Period = period }, input);
+        }
+
+        public EMA EMA(ISeries<double> input, int period)
+        {
+            return CacheIndicator(new EMA() { Period = period }, input);
+        }
+    }
 }
