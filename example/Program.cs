@@ -62,7 +62,7 @@ internal static class Program
         var calls = indicator.RenderTarget.Calls;
         Console.WriteLine("Rendered texts:");
         foreach (var call in calls.Where(c => c.Kind == "DrawText"))
-            Console.WriteLine($"  \"{call.Text}\"  {Colour(call.Brush)}");
+            Console.WriteLine($"  \"{call.Text}\"  {Colour(call.Brush)}  at {call.Rectangle.X:0},{call.Rectangle.Y:0} size {call.FontSize:0}");
         Console.WriteLine($"Rectangles: {calls.Count(c => c.Kind.EndsWith("Rectangle"))}, filled geometries: {calls.Count(c => c.Kind == "FillGeometry")}");
         return 0;
     }
