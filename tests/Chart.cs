@@ -31,15 +31,10 @@ namespace EvriVik.Tests
                 start.AddMinutes((i + 1) * minutes), r.Open, r.High, r.Low, r.Close, r.Volume)));
         }
 
-        /// <summary>Each bar opens at the previous close and reaches <paramref name="wick"/> beyond its body.</summary>
+        /// <summary>Each bar opens and closes at its close, with its high and low <paramref name="wick"/> away.</summary>
         internal static Bars FromCloses(IEnumerable<double> closes, double wick = 0.1, int minutes = 1)
         {
-            var list = closes.ToList();
-            return Bars(list.Select((c, i) =>
-            {
-                double open = i == 0 ? c : list[i - 1];
-                return (open, Math.Max(open, c) + wick, Math.Min(open, c) - wick, c, 100.0);
-            }), minutes);
+            return Bars(closes.Select(c => (c, c + wick, c - wick, c, 100.0)), minutes);
         }
 
         /// <summary>n closes zig-zagging by ±step around level.</summary>

@@ -30,6 +30,36 @@ namespace EvriVik.Tests
             Assert.Equal(bars.Times[arrow.StartBar], alert.Time);
         }
 
+        [Fact]
+        public void WithoutTheNeutralZoneEveryBarIsBullishOrBearish()
+        {
+            Bars sideways = Chart.FromCloses(Chart.Flat(100));
+            var brushes = new Func<EvriVikStrike, string[]>(s => Enumerable.Range(44, 56).Select(i => s.PlotBrushes[0].GetValueAt(i).ToString()).Distinct().ToArray());
+
+            Assert.Contains("#FF969696", brushes(Chart.Run(new EvriVikStrike(), sideways)));
+            var withoutNeutral = brushes(Chart.Run(new EvriVikStrike { AllowNeutral = false }, sideways));
+            Assert.DoesNotContain("#FF969696", withoutNeutral);
+            Assert.All(withoutNeutral, b => Assert.Contains(b, new[] { "#FF00FFFF", "#FFFF0096" }));
+        }
+
+        [Fact]
+        public void AnOpenLongShowsItsStopAndArmedTargetUnlessShowSltpIsOffAndACloseUnderTheBaselineHitsTheStop()
+        {
+            // A slow rise with wide bars: long, closing between the baseline and the upper band.
+            var rise = Chart.Flat(60, 100, 0).Then(40, 0.05);
+            var strike = Chart.Run(new EvriVikStrike(), Chart.FromCloses(rise, 0.5));
+            Assert.Single(strike.Alerts, a => a.Id == "LongEntry");
+            Assert.Equal(strike.Values[0].GetValueAt(99), strike.DrawObjects["SL"].StartY);
+            Assert.Equal(strike.Values[1].GetValueAt(99), strike.DrawObjects["TP"].StartY);
+
+            var hidden = Chart.Run(new EvriVikStrike { ShowSLTP = false }, Chart.FromCloses(rise, 0.5));
+            Assert.DoesNotContain("SL", hidden.DrawObjects.Keys);
+            Assert.DoesNotContain("TP", hidden.DrawObjects.Keys);
+
+            Bars drop = Chart.FromCloses(rise.Then(1, -2), 0.5);
+            Assert.Equal(drop.Times[100], Assert.Single(Chart.Run(new EvriVikStrike(), drop).Alerts, a => a.Id == "SLHit").Time);
+        }
+
         private static double[] Ema(double[] input, int period)
         {
             var result = new double[input.Length];
