@@ -8,20 +8,14 @@ namespace NinjaTrader.Gui
 {
     public enum DashStyleHelper { Solid, Dash, DashDot }
 
+    /// <summary>Only the brush is kept: dash style and width are the renderer's, which is not rebuilt.</summary>
     public class Stroke
     {
         public Brush Brush { get; private set; }
-        public DashStyleHelper DashStyleHelper { get; private set; }
-        public float Width { get; private set; }
 
-        public Stroke(Brush brush, float width) : this(brush, DashStyleHelper.Solid, width) { }
+        public Stroke(Brush brush, float width) { Brush = brush; }
 
-        public Stroke(Brush brush, DashStyleHelper dashStyleHelper, float width)
-        {
-            Brush = brush;
-            DashStyleHelper = dashStyleHelper;
-            Width = width;
-        }
+        public Stroke(Brush brush, DashStyleHelper dashStyleHelper, float width) { Brush = brush; }
     }
 
     /// <summary>Brushes are saved as #AARRGGBB; a colour name of Brushes is read as well.</summary>
@@ -44,16 +38,10 @@ namespace NinjaTrader.Gui
 
 namespace NinjaTrader.Gui.Tools
 {
+    /// <summary>A font for drawn text; the renderer that would use it is not rebuilt.</summary>
     public class SimpleFont
     {
-        public string Family { get; private set; }
-        public double Size { get; private set; }
-
-        public SimpleFont(string family, double size)
-        {
-            Family = family;
-            Size = size;
-        }
+        public SimpleFont(string family, double size) { }
     }
 }
 

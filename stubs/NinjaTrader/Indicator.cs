@@ -20,7 +20,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private PriceSeries[] opens, highs, lows, volumes;
 
         public readonly List<(string Name, Brush Brush)> Plots = new List<(string, Brush)>();
-        public readonly List<(string Name, double Value, Brush Brush)> Lines = new List<(string, double, Brush)>();
         public readonly Dictionary<string, DrawingTools.DrawObject> DrawObjects = new Dictionary<string, DrawingTools.DrawObject>();
         public readonly List<AlertEvent> Alerts = new List<AlertEvent>();
 
@@ -88,9 +87,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         protected void AddPlot(Stroke stroke, PlotStyle plotStyle, string name) { AddPlot(stroke.Brush, name); }
 
-        protected void AddLine(Brush brush, double value, string name) { Lines.Add((name, value, brush)); }
+        // Horizontal lines are the renderer's to draw, which is not rebuilt here.
+        protected void AddLine(Brush brush, double value, string name) { }
 
-        protected void AddLine(Stroke stroke, double value, string name) { AddLine(stroke.Brush, value, name); }
+        protected void AddLine(Stroke stroke, double value, string name) { }
 
         protected void AddDataSeries(BarsPeriodType periodType, int value) { addedSeries.Add((periodType, value)); }
 

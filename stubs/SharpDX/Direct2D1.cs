@@ -87,12 +87,10 @@ namespace SharpDX.Direct2D1
 
     public class LinearGradientBrush : Brush
     {
-        public LinearGradientBrushProperties Properties { get; private set; }
         public GradientStopCollection GradientStops { get; private set; }
 
         public LinearGradientBrush(RenderTarget renderTarget, LinearGradientBrushProperties properties, GradientStopCollection gradientStops)
         {
-            Properties = properties;
             GradientStops = gradientStops;
         }
     }
@@ -135,14 +133,9 @@ namespace SharpDX.DirectWrite
 
     public class TextFormat : IDisposable
     {
-        public string FontFamilyName { get; private set; }
         public float FontSize { get; private set; }
 
-        public TextFormat(Factory factory, string fontFamilyName, float fontSize)
-        {
-            FontFamilyName = fontFamilyName;
-            FontSize = fontSize;
-        }
+        public TextFormat(Factory factory, string fontFamilyName, float fontSize) { FontSize = fontSize; }
 
         public void Dispose() { }
     }
