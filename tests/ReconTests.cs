@@ -14,16 +14,21 @@ namespace EvriVik.Tests
             return recon.RenderTarget.Calls.Where(c => c.Kind == "DrawText").Select(c => c.Text).ToList();
         }
 
+        private static bool Narrative(string line)
+        {
+            return new[] { "Rush", "Strike", "Pulse", "Snap" }.Any(line.StartsWith);
+        }
+
         [Fact]
         public void TheNarrativeFollowsARiseOrAFallAndTheMtfLinesFollowTheAddedSeries()
         {
             var rise = Table(Chart.FromCloses(Chart.Flat(100, 100, 0).Then(60, 0.1)), new EvriVikRecon { EnableMTF = false });
             Assert.Equal("EvriVik Recon", rise[0]);
             Assert.Equal(new[] { "Rush: Momentum RISING above zero", "Strike: LONG position ● confirmed", "Pulse: Momentum UP 60 bars | 60 bars UP",
-                "Snap: EXHAUSTION ZONE - overbought & overextended" }, rise.Where(l => l.StartsWith("Rush") || l.StartsWith("Strike") || l.StartsWith("Pulse") || l.StartsWith("Snap")));
+                "Snap: EXHAUSTION ZONE - overbought & overextended" }, rise.Where(Narrative));
             var fall = Table(Chart.FromCloses(Chart.Flat(100, 100, 0).Then(60, -0.1)), new EvriVikRecon { EnableMTF = false });
             Assert.Equal(new[] { "Rush: Momentum FALLING below zero", "Strike: SHORT position ● confirmed", "Pulse: Momentum DOWN 60 bars | 60 bars DN",
-                "Snap: EXHAUSTION ZONE - oversold & overextended" }, fall.Where(l => l.StartsWith("Rush") || l.StartsWith("Strike") || l.StartsWith("Pulse") || l.StartsWith("Snap")));
+                "Snap: EXHAUSTION ZONE - oversold & overextended" }, fall.Where(Narrative));
 
             // 30-minute bars over 25 weeks: the weekly series has its 20 bars.
             var closes = Enumerable.Range(0, 25 * 7 * 48).Select(i => 100 + i * 0.02).ToList();

@@ -172,11 +172,13 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             BarsArray = barsArray;
             CurrentBars = barsArray.Select(b => -1).ToArray();
-            Closes = barsArray.Select((b, k) => new PriceSeries(b, i => b.Closes[i], () => CurrentBars[k])).ToArray();
-            opens = barsArray.Select((b, k) => new PriceSeries(b, i => b.Opens[i], () => CurrentBars[k])).ToArray();
-            highs = barsArray.Select((b, k) => new PriceSeries(b, i => b.Highs[i], () => CurrentBars[k])).ToArray();
-            lows = barsArray.Select((b, k) => new PriceSeries(b, i => b.Lows[i], () => CurrentBars[k])).ToArray();
-            volumes = barsArray.Select((b, k) => new PriceSeries(b, i => b.Volumes[i], () => CurrentBars[k])).ToArray();
+            Func<Func<Bars, List<double>>, PriceSeries[]> prices = field =>
+                barsArray.Select((b, k) => new PriceSeries(b, i => field(b)[i], () => CurrentBars[k])).ToArray();
+            Closes = prices(b => b.Closes);
+            opens = prices(b => b.Opens);
+            highs = prices(b => b.Highs);
+            lows = prices(b => b.Lows);
+            volumes = prices(b => b.Volumes);
             Input = input ?? Closes[0];
         }
 
