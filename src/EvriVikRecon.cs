@@ -125,6 +125,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         // Regime state
         private int cloudPosition;      // 1=Strike Long, -1=Strike Short, 0=Neutral
+        private int prevCloudPosition;  // cloudPosition before this bar's update
 
         // Momentum state (Rush)
         private int trendAge;           // Bars in current momentum direction
@@ -543,6 +544,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool flipDn = cDn && !prevCloudIsBear;
 
             // Track stop-out events
+            prevCloudPosition = cloudPosition;
             bool bullSLCondition = cloudPosition == 1 && Close[0] < currentBase;
             bool bearSLCondition = cloudPosition == -1 && Close[0] > currentBase;
 
@@ -1336,8 +1338,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             // LINE 10: Tactical Summary
             bool lngNow = bullPress && !IsPrevCloudBull();
             bool shrNow = bearPress && !IsPrevCloudBear();
-            bool lngEntry = lngNow && !(cloudPosition == 1);
-            bool shrEntry = shrNow && !(cloudPosition == -1);
+            bool lngEntry = lngNow && !(prevCloudPosition == 1);
+            bool shrEntry = shrNow && !(prevCloudPosition == -1);
 
             // The priority order is exhaustion, then stop-out, then extension warning, then entry,
             // then position health, then neutral. The first matching branch wins, so reordering

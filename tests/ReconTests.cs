@@ -26,6 +26,9 @@ namespace EvriVik.Tests
             Assert.Equal("EvriVik Recon", rise[0]);
             Assert.Equal(new[] { "Rush: Momentum RISING above zero", "Strike: LONG position ● confirmed", "Pulse: Momentum UP 60 bars | 60 bars UP",
                 "Snap: EXHAUSTION ZONE - overbought & overextended" }, rise.Where(Narrative));
+            // The bar the regime turns bullish from flat is an entry.
+            Assert.Contains(">>> STRIKE LONG - structural alignment confirmed",
+                Table(Chart.FromCloses(Chart.Flat(100, 100, 0).Then(3, 0.1)), new EvriVikRecon { EnableMTF = false }));
             var fall = Table(Chart.FromCloses(Chart.Flat(100, 100, 0).Then(60, -0.1)), new EvriVikRecon { EnableMTF = false });
             Assert.Equal(new[] { "Rush: Momentum FALLING below zero", "Strike: SHORT position ● confirmed", "Pulse: Momentum DOWN 60 bars | 60 bars DN",
                 "Snap: EXHAUSTION ZONE - oversold & overextended" }, fall.Where(Narrative));
