@@ -40,6 +40,19 @@ namespace EvriVik.Tests
         }
 
         [Fact]
+        public void ALowerLowWithWeakerNegativePressureIsNoBullishDivergence()
+        {
+            // Closes 0.3 under the middle give pressure -30; the newer, lower low (8 bars back)
+            // follows three bars at 0.45 under it, so its smoothed pressure is weaker, about -32.
+            Func<int, double> middle = i => i == 49 ? 98 : i == 61 ? 97 : 100;
+            Func<int, double> location = i => i >= 59 && i <= 61 ? -0.45 : -0.3;
+            var venom = Chart.Run(new EvriVikVenom(), Chart.Bars(Enumerable.Range(0, 70)
+                .Select(i => (middle(i), middle(i) + 1, middle(i) - 1, middle(i) + location(i), 100.0))));
+
+            Assert.Contains("Divergence: None", venom.RenderTarget.Calls.Select(c => c.Text));
+        }
+
+        [Fact]
         public void BarsWithNoRangeAndAWindowWithNoVolumeGiveZeroPressure()
         {
             var rows = Enumerable.Range(0, 30).Select(i => (100.0, 100.0, 100.0, 100.0, 100.0))

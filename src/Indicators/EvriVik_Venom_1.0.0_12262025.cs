@@ -311,9 +311,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (highPivot > 0 && prevHighPivot > 0)
                     {
                         // Bearish divergence means the newer high is higher in price while its
-                        // pressure is below 90% of the older one's. An older pressure of 40 sets
-                        // the threshold at 36, so 35 qualifies and 37 does not.
-                        bearDiv = highPriceVal > prevHighPriceVal && highPressVal < prevHighPressVal * 0.9;
+                        // pressure is more than 10% of the older one's size below it. An older
+                        // pressure of 40 sets the threshold at 36, so 35 qualifies and 37 does not;
+                        // an older −30 sets it at −33.
+                        bearDiv = highPriceVal > prevHighPriceVal && highPressVal < prevHighPressVal - Math.Abs(prevHighPressVal) * 0.1;
                     }
                     
                     // Find recent low pivot
@@ -352,10 +353,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     
                     if (lowPivot > 0 && prevLowPivot > 0)
                     {
-                        // Bullish divergence means a lower low whose pressure is above 110% of the
-                        // older low's. An older pressure of −30 sets the threshold at −33, so −32
-                        // qualifies.
-                        bullDiv = lowPriceVal < prevLowPriceVal && lowPressVal > prevLowPressVal * 1.1;
+                        // Bullish divergence means a lower low whose pressure is more than 10% of
+                        // the older low's size above it. An older pressure of −30 sets the
+                        // threshold at −27, so −26 qualifies and −32 does not.
+                        bullDiv = lowPriceVal < prevLowPriceVal && lowPressVal > prevLowPressVal + Math.Abs(prevLowPressVal) * 0.1;
                     }
                 }
                 
