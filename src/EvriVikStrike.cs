@@ -335,8 +335,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool trendChangedShort = (bearTrend && !bearTrendPrev);
             
             // The position check stops a repeat entry in the direction already held. When the
-            // trend goes neutral, position stays unchanged, because nothing in this method ever
-            // sets it back to 0.
+            // trend goes neutral, position stays unchanged; only a stop or target hit sets it
+            // back to 0, at the end of this method.
             bool longEntry = trendChangedLong && (position != 1);
             bool shortEntry = trendChangedShort && (position != -1);
             
@@ -474,6 +474,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Alert("TPHit", Priority.Medium, "TAKE PROFIT - Price reached target band", 
                       NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert4.wav", atrSmoothLen, Brushes.Green, Brushes.White);
             }
+            
+            // A stop or target hit closes the position after this bar is drawn.
+            if (slHit || tpHit) position = 0;
         }
         
         protected override void OnRender(ChartControl chartControl, ChartScale chartScale)

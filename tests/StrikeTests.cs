@@ -58,6 +58,9 @@ namespace EvriVik.Tests
 
             Bars drop = Chart.FromCloses(rise.Then(1, -2), 0.5);
             Assert.Equal(drop.Times[100], Assert.Single(Chart.Run(new EvriVikStrike(), drop).Alerts, a => a.Id == "SLHit").Time);
+            // The stop closes the long, so the next turn up, with no short between, is a new entry.
+            var again = Chart.Run(new EvriVikStrike(), Chart.FromCloses(rise.Then(1, -0.8).Then(20, 0.3), 0.5));
+            Assert.Equal(new[] { "LongEntry", "SLHit", "LongEntry", "TPHit" }, again.Alerts.Select(a => a.Id));
         }
 
         private static double[] Ema(double[] input, int period)
