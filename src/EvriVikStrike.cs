@@ -233,7 +233,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             // momentum), and the ATR smoothing. For Normal that is max(34, max(31, 23)) + 10 = 44
             // bars, so the earliest indexed value read, baseline[slopeLen + 1] or Close[momLength
             // - 1], always exists.
-            if (CurrentBar < warmUp + atrSmoothLen) return;
+            if (CurrentBar < warmUp + atrSmoothLen)
+            {
+                // Warm-up bars get no band values, so the cloud is not drawn over them.
+                Values[1][0] = double.NaN;
+                Values[2][0] = double.NaN;
+                return;
+            }
             
             // ===== 3.2 CORE CALCULATIONS =====
             
@@ -296,13 +302,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Momentum smoothing: SMA of momentum over momSmoothing bars
             double momSmoothValue = 0;
             // The sum reads momentum[1..momSmoothing-1] from earlier bars. Momentum is only
-            // written after warm-up, so the first smoothed values can include unset slots of the
-            // series.
-            for (int i = 0; i < momSmoothing; i++)
+            // written after warm-up, so the first smoothed values average the bars written so far.
+            int momCount = Math.Min(momSmoothing, CurrentBar - warmUp - atrSmoothLen + 1);
+            for (int i = 0; i < momCount; i++)
             {
                 momSmoothValue += momentum[i];
             }
-            momSmooth[0] = momSmoothValue / momSmoothing;
+            momSmooth[0] = momSmoothValue / momCount;
             
             // Momentum confirmation (smoothed sign)
             bool momConfirmBull = momSmooth[0] > 0;
@@ -435,12 +441,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     Draw.HorizontalLine(this, "TP", tpLevel, Brushes.Green, DashStyleHelper.DashDot, 1);
                 }
+                else
+                {
+                    RemoveDrawObject("TP");
+                }
             }
             else
             {
                 // Lines are removed whenever the position is flat or ShowSLTP is off, which keeps
-                // a stale level from lingering. A stale TP can still remain while a position is
-                // open and the target is disarmed.
+                // a stale level from lingering.
                 RemoveDrawObject("SL");
                 RemoveDrawObject("TP");
             }
@@ -484,8 +493,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             base.OnRender(chartControl, chartScale);
             
             // CurrentBar < 50 is a rendering guard only. It is separate from the warm-up in
-            // OnBarUpdate, so the cloud can be drawn over early bars whose plot values were never
-            // set.
+            // OnBarUpdate, whose bars have NaN bands and are skipped by RenderCloud.
             if (!ShowCloud || CurrentBar < 50) return;
             
             RenderCloud(chartControl, chartScale);
