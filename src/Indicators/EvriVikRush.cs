@@ -81,6 +81,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else if (State == State.Configure)
             {
+                // A hidden zero line keeps its place among the lines and is drawn transparent.
+                if (!ShowZeroLine) Lines[0].Brush = Brushes.Transparent;
                 switch (Sensitivity)
                 {
                     case EvriVikSensitivity.Low:
@@ -127,9 +129,10 @@ namespace NinjaTrader.NinjaScript.Indicators
         protected override void OnBarUpdate()
         {
             // Skips bars until the longest lookback plus smoothing/slope length is covered, with
-            // 100 extra bars so the 100-bar max scan and momSmoothed[1] always have history; with
-            // Normal settings that is 34 + 3 + 100 = 137 bars.
-            if (CurrentBar < Math.Max(momLength, baselineLen) + Math.Max(smoothing, slopeLen) + 100)
+            // 100 extra bars; with Normal settings that is 34 + 3 + 100 = 137 bars. Momentum is
+            // written from then on, so the smoothing and the alerts read no earlier slot.
+            int warmUp = Math.Max(momLength, baselineLen) + Math.Max(smoothing, slopeLen) + 100;
+            if (CurrentBar < warmUp)
                 return;
             
             // Calculate linear regression slope
@@ -159,12 +162,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             double smoothed = 0;
             for (int k = 0; k < smoothing; k++)
             {
-                // Always true once the warm-up guard has passed; the sum is a plain average of the
-                // last 'smoothing' momentum values, e.g. Normal averages 3 bars.
-                if (CurrentBar >= k)
+                // The sum is a plain average of the last 'smoothing' momentum values written since
+                // the warm-up, e.g. Normal averages 3 bars.
+                if (CurrentBar - k >= warmUp)
                     smoothed += momentum[k];
             }
-            momSmoothed[0] = smoothed / smoothing;
+            momSmoothed[0] = smoothed / Math.Min(smoothing, CurrentBar - warmUp + 1);
             zeroSeries[0] = 0;
             // Positive/Negative values
             positiveMom[0] = momSmoothed[0] > 0 ? momSmoothed[0] : 0;
@@ -229,7 +232,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             
             // Alerts
-            if (CurrentBar > 1)
+            if (CurrentBar > warmUp)
             {
                 // Fires only on the bar where the sign flips; an exact zero on the previous bar
                 // still counts as below for the upward cross.

@@ -142,6 +142,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else if (State == State.Configure)
             {
+                // A hidden zero line keeps its place among the lines and is drawn transparent.
+                if (!ShowZeroLine) Lines[0].Brush = Brushes.Transparent;
+                
                 // Set calculation parameters based on sensitivity
                 switch (Sensitivity)
                 {

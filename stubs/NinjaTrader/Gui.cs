@@ -11,7 +11,7 @@ namespace NinjaTrader.Gui
     /// <summary>Only the brush is kept: dash style and width are the renderer's, which is not rebuilt.</summary>
     public class Stroke
     {
-        public Brush Brush { get; private set; }
+        public Brush Brush { get; set; }
 
         public Stroke(Brush brush, float width) { Brush = brush; }
 

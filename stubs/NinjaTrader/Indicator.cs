@@ -87,10 +87,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         protected void AddPlot(Stroke stroke, PlotStyle plotStyle, string name) { AddPlot(stroke.Brush, name); }
 
-        // Horizontal lines are the renderer's to draw, which is not rebuilt here.
-        protected void AddLine(Brush brush, double value, string name) { }
+        // Horizontal lines keep only their stroke: drawing them is the renderer's, which is not rebuilt here.
+        public readonly List<Stroke> Lines = new List<Stroke>();
 
-        protected void AddLine(Stroke stroke, double value, string name) { }
+        protected void AddLine(Brush brush, double value, string name) { Lines.Add(new Stroke(brush, 1)); }
+
+        protected void AddLine(Stroke stroke, double value, string name) { Lines.Add(stroke); }
 
         protected void AddDataSeries(BarsPeriodType periodType, int value) { addedSeries.Add((periodType, value)); }
 
