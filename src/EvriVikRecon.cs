@@ -432,7 +432,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
 
             // Don't render until sufficient history (like all Viper indicators)
-            if (CurrentBar < Math.Max(momLength + momSmoothing, Math.Max(baselineLen + slopeLen, trendLength)) + pivotLookback + 20)
+            int warmUp = Math.Max(momLength + momSmoothing, Math.Max(baselineLen + slopeLen, trendLength)) + pivotLookback + 20;
+            if (CurrentBar < warmUp)
                 return;
 
             // Check if all MTF data series are ready (if MTF enabled)
@@ -474,13 +475,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Apply simple average smoothing
             double sumMom = 0;
-            for (int i = 0; i < momSmoothing; i++)
+            int momCount = Math.Min(momSmoothing, CurrentBar - warmUp + 1);
+            for (int i = 0; i < momCount; i++)
             {
                 sumMom += momentum[i];
             }
-            // This averages the last momSmoothing momentum values. momentum[1..] were all written
-            // on earlier bars, because the warm-up guard rules out any early bar.
-            momSmooth[0] = sumMom / momSmoothing;
+            // This averages the last momSmoothing momentum values. Momentum is only written after
+            // the warm-up guard, so the first bars average the values written so far.
+            momSmooth[0] = sumMom / momCount;
 
             // Calculate Venom buying/selling pressure
             // Pressure = sum of [((close - low) - (high - close)) / (high - low) * volume] / sum(volume)
@@ -504,9 +506,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Apply EMA smoothing to pressure
             double pressureMult = 2.0 / (pressureSmoothLen + 1);
-            // This seed branch is unreachable after the warm-up guard. pressureSmooth[1] is
-            // therefore the value kept from the previous processed bar.
-            if (CurrentBar == 0)
+            // The first bar after the warm-up guard has no earlier smoothed value, so it seeds the
+            // EMA; later bars read pressureSmooth[1] kept from the previous processed bar.
+            if (CurrentBar == warmUp)
             {
                 pressureSmooth[0] = pressure[0];
             }
@@ -1594,8 +1596,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             SharpDX.Direct2D1.RenderTarget rt = RenderTarget;
             if (rt == null) return;
 
-            // Normal is 15, Small is 20 and Large is 25, so Small renders larger than Normal.
-            float textSize = (TextSize == EvriVikReconTextSize.Normal) ? 15 : (TextSize == EvriVikReconTextSize.Small) ? 20 : 25;
+            // Normal is 15, Small is 10 and Large is 25.
+            float textSize = (TextSize == EvriVikReconTextSize.Normal) ? 15 : (TextSize == EvriVikReconTextSize.Small) ? 10 : 25;
             float lineHeight = textSize + 6;
 
             using (var textFormat = new SharpDX.DirectWrite.TextFormat(
