@@ -241,7 +241,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
             }
             
-            // ===== 3.2 CORE CALCULATIONS =====
+            // ===== CORE CALCULATIONS =====
             
             // Baseline & Bands (current values)
             double baselineValue = baseline[0];
@@ -314,11 +314,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool momConfirmBull = momSmooth[0] > 0;
             bool momConfirmBear = momSmooth[0] < 0;
             
-            // ===== 3.3 ENTRY/EXIT SIGNALS =====
+            // ===== ENTRY/EXIT SIGNALS =====
             
             // Get previous bar trend state
-            double baselineValuePrev = baseline[1] - baseline[slopeLen + 1];
-            double slopePrev = (atrSmooth[1] != 0) ? baselineValuePrev / atrSmooth[1] : 0;
+            double slopePrev = baseline[1] - baseline[slopeLen + 1];
+            double slopeNormPrev = (atrSmooth[1] != 0) ? slopePrev / atrSmooth[1] : 0;
             
             // The previous bar's trend is recomputed here with the same rules as the current bar
             // rather than read from trendState[1]. Any change to the classification above has to
@@ -326,8 +326,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool bullTrendPrev, bearTrendPrev;
             if (AllowNeutral)
             {
-                bullTrendPrev = (slopePrev > neutralPct) && (Close[1] > baseline[1]);
-                bearTrendPrev = (slopePrev < -neutralPct) && (Close[1] < baseline[1]);
+                bullTrendPrev = (slopeNormPrev > neutralPct) && (Close[1] > baseline[1]);
+                bearTrendPrev = (slopeNormPrev < -neutralPct) && (Close[1] < baseline[1]);
             }
             else
             {
@@ -382,7 +382,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 tpHit = targetArmed && (Low[0] <= lower);
             }
             
-            // ===== 3.4 PLOTTING =====
+            // ===== PLOTTING =====
             
             // Store plot values
             Values[0][0] = baselineValue;
@@ -454,34 +454,34 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RemoveDrawObject("TP");
             }
             
-            // ===== 3.5 ALERTS =====
+            // ===== ALERTS =====
             
             // Cloud Turned Bullish (Long Entry)
             if (longEntry)
             {
                 Alert("LongEntry", Priority.High, "LONG - Cloud turned bullish", 
-                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert1.wav", atrSmoothLen, bullishBrush, Brushes.Black);
+                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert1.wav", 10, bullishBrush, Brushes.Black);
             }
             
             // Cloud Turned Bearish (Short Entry)
             if (shortEntry)
             {
                 Alert("ShortEntry", Priority.High, "SHORT - Cloud turned bearish", 
-                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert2.wav", atrSmoothLen, bearishBrush, Brushes.White);
+                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert2.wav", 10, bearishBrush, Brushes.White);
             }
             
             // Stop Hit (Price crosses baseline)
             if (slHit)
             {
                 Alert("SLHit", Priority.High, "STOP LOSS - Price crossed baseline", 
-                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert3.wav", atrSmoothLen, Brushes.Red, Brushes.White);
+                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert3.wav", 10, Brushes.Red, Brushes.White);
             }
             
             // Target Hit (Price reaches band)
             if (tpHit)
             {
                 Alert("TPHit", Priority.Medium, "TAKE PROFIT - Price reached target band", 
-                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert4.wav", atrSmoothLen, Brushes.Green, Brushes.White);
+                      NinjaTrader.Core.Globals.InstallDir + @"\sounds\Alert4.wav", 10, Brushes.Green, Brushes.White);
             }
             
             // A stop or target hit closes the position after this bar is drawn.
