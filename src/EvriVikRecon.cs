@@ -371,7 +371,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Initialize rendering cache
                 cachedLines = new string[12];
                 cachedColors = new SharpDX.Color[12];
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < cachedLines.Length; i++)
                 {
                     cachedLines[i] = "";
                     cachedColors[i] = viperGray;
@@ -530,10 +530,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             double baseSlope = currentBase - baseline[slopeLen];
             // A zero ATR gives zero slope, which counts as chop, rather than a division by zero.
             double normSlope = currentAtr != 0 ? baseSlope / currentAtr : 0;
-            double absThresh = chopThreshold;
-
-            bool cUp = (normSlope > absThresh) && (Close[0] > currentBase);
-            bool cDn = (normSlope < -absThresh) && (Close[0] < currentBase);
+            bool cUp = (normSlope > chopThreshold) && (Close[0] > currentBase);
+            bool cDn = (normSlope < -chopThreshold) && (Close[0] < currentBase);
 
             // Track cloud position state (matches Strike signal logic)
             bool prevCloudIsBull = IsPrevCloudBull();
@@ -580,15 +578,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
 
             // Streak tracking (consecutive bars in same direction)
-            bool barClose = Close[0] > Close[1];
-            bool barOpen = Close[0] < Close[1];
+            bool closedUp = Close[0] > Close[1];
+            bool closedDown = Close[0] < Close[1];
 
-            if (barClose)
+            if (closedUp)
             {
                 upStreak++;
                 downStreak = 0;
             }
-            else if (barOpen)
+            else if (closedDown)
             {
                 downStreak++;
                 upStreak = 0;
@@ -634,7 +632,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Divergence detection (momentum pivot system)
             bool isPivotHigh = IsPivotHigh(pivotLookback, pivotLookahead);
             bool isPivotLow = IsPivotLow(pivotLookback, pivotLookahead);
-            int currentBarIdx = CurrentBar - pivotLookahead;
+            int pivotBarIndex = CurrentBar - pivotLookahead;
 
             if (isPivotHigh)
             {
@@ -645,7 +643,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lastPivotHighBar2 = lastPivotHighBar1;
                 lastPivotHigh1 = High[pivotLookahead];
                 lastPivotHighRsi1 = rsiIndicator[pivotLookahead];
-                lastPivotHighBar1 = currentBarIdx;
+                lastPivotHighBar1 = pivotBarIndex;
 
                 // Pressure divergence tracking
                 lastPriceHigh2 = lastPriceHigh1;
@@ -653,7 +651,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lastPressureHighBar2 = lastPressureHighBar1;
                 lastPriceHigh1 = High[pivotLookahead];
                 lastPressureHigh1 = pressureSmooth[pivotLookahead];
-                lastPressureHighBar1 = currentBarIdx;
+                lastPressureHighBar1 = pivotBarIndex;
             }
 
             if (isPivotLow)
@@ -663,7 +661,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lastPivotLowBar2 = lastPivotLowBar1;
                 lastPivotLow1 = Low[pivotLookahead];
                 lastPivotLowRsi1 = rsiIndicator[pivotLookahead];
-                lastPivotLowBar1 = currentBarIdx;
+                lastPivotLowBar1 = pivotBarIndex;
 
                 // Pressure divergence tracking
                 lastPriceLow2 = lastPriceLow1;
@@ -671,7 +669,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lastPressureLowBar2 = lastPressureLowBar1;
                 lastPriceLow1 = Low[pivotLookahead];
                 lastPressureLow1 = pressureSmooth[pivotLookahead];
-                lastPressureLowBar1 = currentBarIdx;
+                lastPressureLowBar1 = pivotBarIndex;
             }
 
             // Divergence detection conditions
@@ -875,19 +873,17 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool heavySelling = pressureSmooth[0] < -10 && pressIsBear;
 
             bool deepPress = Math.Abs(pressureSmooth[0]) > 30;
-            double neutralThreshold = chopThreshold;
 
-            // Despite its name, this tests regime (slope plus close against the baseline), not
-            // Venom pressure. It uses the same rule as the flip conditions in OnBarUpdate.
-            bool bullPress = (normSlope > neutralThreshold) && Close[0] > curBase;
-            bool bearPress = (normSlope < -neutralThreshold) && Close[0] < curBase;
-            bool neutralPress = !bullPress && !bearPress;
+            // This tests regime (slope plus close against the baseline). It uses the same rule as
+            // the flip conditions in OnBarUpdate.
+            bool bullRegime = (normSlope > chopThreshold) && Close[0] > curBase;
+            bool bearRegime = (normSlope < -chopThreshold) && Close[0] < curBase;
+            bool neutralRegime = !bullRegime && !bearRegime;
 
-            // strongBullPH means momentum agrees with the open position and is strengthening, for
-            // shorts as well as longs. strongBearPH means it agrees but is weakening. Neither is a
-            // directional bull or bear flag.
-            bool strongBullPH = (cloudPosition == 1 && momIsUp && momRising) || (cloudPosition == -1 && momIsDn && momFalling);
-            bool strongBearPH = (cloudPosition == 1 && momIsUp && momFalling) || (cloudPosition == -1 && momIsDn && momRising);
+            // strongPH means momentum agrees with the open position and is strengthening, for
+            // shorts as well as longs. fadingPH means it agrees but is weakening.
+            bool strongPH = (cloudPosition == 1 && momIsUp && momRising) || (cloudPosition == -1 && momIsDn && momFalling);
+            bool fadingPH = (cloudPosition == 1 && momIsUp && momFalling) || (cloudPosition == -1 && momIsDn && momRising);
             bool weakPH = (cloudPosition == 1 && momIsUp == false) || (cloudPosition == -1 && momIsDn == false);
 
             // Trend Extension Statistics
@@ -908,26 +904,23 @@ namespace NinjaTrader.NinjaScript.Indicators
             double currentTrend = trendEma[0];
             double currentAtr = atrIndicator[0];
             
-            double rsiOverboughtLevel = obLevel;
-            double rsiOversoldLevel = osLevel;
-
-            bool rsiOB = currentRsi > rsiOverboughtLevel;
-            bool rsiOS = currentRsi < rsiOversoldLevel;
+            bool rsiOB = currentRsi > obLevel;
+            bool rsiOS = currentRsi < osLevel;
             bool priceBeyondTrendUp = Close[0] > currentTrend + (currentAtr * exhaustionATRMult);
             bool priceBeyondTrendDn = Close[0] < currentTrend - (currentAtr * exhaustionATRMult);
             bool exhaustionHighState = priceBeyondTrendUp && rsiOB;
             bool exhaustionLowState = priceBeyondTrendDn && rsiOS;
 
             // Divergence recency
-            bool recentBearDiv = barsSinceBearDiv <= atrSmoothLen;
-            bool recentBullDiv = barsSinceBullDiv <= atrSmoothLen;
+            bool recentBearDiv = barsSinceBearDiv <= 10;
+            bool recentBullDiv = barsSinceBullDiv <= 10;
             // A stop-out is reported on the bar it happens and for 3 bars after.
             bool recentSLHit = barsSinceSLHit <= 3;
 
             // Extension zone around the baseline for the active Strike position
-            double barsExtensionThreshold = curAtr * 2.0;
-            double longExtensionLevel = curBase + barsExtensionThreshold;
-            double shortExtensionLevel = curBase - barsExtensionThreshold;
+            double extensionOffset = curAtr * bandMult;
+            double longExtensionLevel = curBase + extensionOffset;
+            double shortExtensionLevel = curBase - extensionOffset;
 
             bool longInvalidation = cloudPosition == 1 && Close[0] < longExtensionLevel;
             bool shortInvalidation = cloudPosition == -1 && Close[0] > shortExtensionLevel;
@@ -1060,12 +1053,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             // LINE 3: Strike
             if (cloudPosition == 1)
             {
-                if (strongBullPH)
+                if (strongPH)
                 {
                     cachedLines[3] = "Strike: LONG position ● confirmed";
                     cachedColors[3] = viperCyan;
                 }
-                else if (strongBearPH)
+                else if (fadingPH)
                 {
                     cachedLines[3] = "Strike: LONG position ● watch momentum";
                     cachedColors[3] = viperOrange;
@@ -1078,12 +1071,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else if (cloudPosition == -1)
             {
-                if (strongBullPH)
+                if (strongPH)
                 {
                     cachedLines[3] = "Strike: SHORT position ● confirmed";
                     cachedColors[3] = viperMagenta;
                 }
-                else if (strongBearPH)
+                else if (fadingPH)
                 {
                     cachedLines[3] = "Strike: SHORT position ● watch momentum";
                     cachedColors[3] = viperOrange;
@@ -1104,12 +1097,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     cachedLines[3] = $"Strike: {msgDir} STOPPED OUT";
                     cachedColors[3] = viperRed;
                 }
-                else if (bullPress)
+                else if (bullRegime)
                 {
                     cachedLines[3] = "Strike: Bullish (cyan)";
                     cachedColors[3] = viperCyan;
                 }
-                else if (bearPress)
+                else if (bearRegime)
                 {
                     cachedLines[3] = "Strike: Bearish (magenta)";
                     cachedColors[3] = viperMagenta;
@@ -1274,12 +1267,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else if (rsiOB)
             {
-                cachedLines[7] = $"Snap: Overbought (RSI > {rsiOverboughtLevel:F0})";
+                cachedLines[7] = $"Snap: Overbought (RSI > {obLevel:F0})";
                 cachedColors[7] = new SharpDX.Color(255, 150, 200, 255);
             }
             else if (rsiOS)
             {
-                cachedLines[7] = $"Snap: Oversold (RSI < {rsiOversoldLevel:F0})";
+                cachedLines[7] = $"Snap: Oversold (RSI < {osLevel:F0})";
                 cachedColors[7] = new SharpDX.Color(100, 220, 255, 255);
             }
             else
@@ -1338,8 +1331,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             cachedColors[9] = new SharpDX.Color(0, 255, 255, 128);
 
             // LINE 10: Tactical Summary
-            bool lngNow = bullPress && !IsPrevCloudBull();
-            bool shrNow = bearPress && !IsPrevCloudBear();
+            bool lngNow = bullRegime && !IsPrevCloudBull();
+            bool shrNow = bearRegime && !IsPrevCloudBear();
             bool lngEntry = lngNow && !(prevCloudPosition == 1);
             bool shrEntry = shrNow && !(prevCloudPosition == -1);
 
@@ -1372,12 +1365,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     cachedColors[10] = viperGreen;
                 }
             }
-            else if (lngEntry && strongBullPH)
+            else if (lngEntry && strongPH)
             {
                 cachedLines[10] = ">>> STRIKE LONG - structural alignment confirmed";
                 cachedColors[10] = viperCyan;
             }
-            else if (shrEntry && strongBullPH)
+            else if (shrEntry && strongPH)
             {
                 cachedLines[10] = ">>> STRIKE SHORT - structural alignment confirmed";
                 cachedColors[10] = viperMagenta;
@@ -1392,7 +1385,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 cachedLines[10] = ">>> STRIKE SHORT SETUP - confirmation pending";
                 cachedColors[10] = new SharpDX.Color(255, 150, 200, 255);
             }
-            else if (cloudPosition == 1 && strongBullPH)
+            else if (cloudPosition == 1 && strongPH)
             {
                 if (strongBullTr)
                 {
@@ -1405,7 +1398,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     cachedColors[10] = viperCyan;
                 }
             }
-            else if (cloudPosition == -1 && strongBullPH)
+            else if (cloudPosition == -1 && strongPH)
             {
                 if (strongBearTr)
                 {
@@ -1418,12 +1411,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     cachedColors[10] = viperMagenta;
                 }
             }
-            else if (cloudPosition == 1 && strongBearPH)
+            else if (cloudPosition == 1 && fadingPH)
             {
                 cachedLines[10] = ">>> STRIKE LONG - momentum weakening";
                 cachedColors[10] = viperOrange;
             }
-            else if (cloudPosition == -1 && strongBearPH)
+            else if (cloudPosition == -1 && fadingPH)
             {
                 cachedLines[10] = ">>> STRIKE SHORT - momentum weakening";
                 cachedColors[10] = viperOrange;
@@ -1438,14 +1431,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 cachedLines[10] = ">>> STRIKE SHORT - momentum flipped, structure risk rising";
                 cachedColors[10] = viperRed;
             }
-            else if (neutralPress && chopCond)
+            else if (neutralRegime && chopCond)
             {
                 string mTxt = momIsUp ? (momRising ? "rising" : "fading") : (momIsDn ? (momRising ? "recovering" : "falling") : "flat");
                 string pTxt = pressureSmooth[0] > 10 ? "buying" : (pressureSmooth[0] < -10 ? "selling" : "neutral");
                 cachedLines[10] = $">>> NEUTRAL - Strike flat | Coil CHOP | Rush {mTxt} | Venom {pTxt}";
                 cachedColors[10] = viperGold;
             }
-            else if (neutralPress)
+            else if (neutralRegime)
             {
                 string mTxt = momIsUp ? (momRising ? "rising" : "fading") : (momIsDn ? (momRising ? "recovering" : "falling") : "flat");
                 string pTxt = pressureSmooth[0] > 10 ? "buying" : (pressureSmooth[0] < -10 ? "selling" : "neutral");
