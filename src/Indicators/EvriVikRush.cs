@@ -331,7 +331,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                     // The stop collection, brush, path and sink are all made and disposed per
                     // segment inside these using blocks; none is kept between frames.
-                    using (var gradBrush = new SharpDX.Direct2D1.GradientStopCollection(RenderTarget, stops))
+                    using (var stopCollection = new SharpDX.Direct2D1.GradientStopCollection(RenderTarget, stops))
                     {
                         Vector2 startPt, endPt;
                         if (bullish)
@@ -348,7 +348,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                             startPt = new Vector2((x2 + x1) / 2, gBottomY);
                             endPt = new Vector2((x2 + x1) / 2, zeroY);
                         }
-                        using (var gBrush = new SharpDX.Direct2D1.LinearGradientBrush(RenderTarget, new LinearGradientBrushProperties { StartPoint = startPt, EndPoint = endPt }, gradBrush))
+                        using (var gBrush = new SharpDX.Direct2D1.LinearGradientBrush(RenderTarget, new LinearGradientBrushProperties { StartPoint = startPt, EndPoint = endPt }, stopCollection))
                         {
                             RenderTarget.FillGeometry(path, gBrush);
                         }
@@ -372,8 +372,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(rect, blackBrush);
                 RenderTarget.DrawRectangle(rect, cyanBrush, 1);
 
-                float tx = (float)(tX + padding);
-                float ty = (float)(tY + padding);
+                float tx = tX + padding;
+                float ty = tY + padding;
                 
                 RenderTarget.DrawText("EvriVik Rush", textFormat, new SharpDX.RectangleF(tx, ty, tableW - padding * 2, lineH), whiteBrush);
                 ty += lineH;
