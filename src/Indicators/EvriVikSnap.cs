@@ -159,11 +159,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             
             // Exhaustion conditions
             bool priceExtDown = Close[0] < trendValue - atrValue * exhaustionATRMult;
-            bool oscExtreme = currentRSI > obLevel;
+            bool oscOverbought = currentRSI > obLevel;
             bool priceExtUp = Close[0] > trendValue + atrValue * exhaustionATRMult;
             bool oscOversold = currentRSI < osLevel;
             
-            bool bearExh = priceExtUp && oscExtreme;
+            bool bearExh = priceExtUp && oscOverbought;
             bool bullExh = priceExtDown && oscOversold;
             
             // Detect pivots
