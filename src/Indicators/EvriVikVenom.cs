@@ -106,8 +106,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (State == State.SetDefaults)
             {
-                Description = "EvriVik Venom - " +
-                    "Volume Pressure Analysis";
+                Description = "EvriVik Venom - Volume Pressure Analysis";
                 Name = "EvriVikVenom";
                 // Calculated on bar close, so [0] is the last closed bar and each cross alert is
                 // checked once per bar.
@@ -183,11 +182,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         protected override void OnBarUpdate()
         {
             // Calculate Money Flow and A/D Line (technical analysis preprocessing)
-            double range = High[0] != Low[0] ? (Close[0] - Low[0] - (High[0] - Close[0])) / (High[0] - Low[0]) : 0;
+            double mfMultiplier = High[0] != Low[0] ? (Close[0] - Low[0] - (High[0] - Close[0])) / (High[0] - Low[0]) : 0;
             // The multiplier (2·Close − High − Low) / (High − Low) runs from −1 at the low to +1
             // at the high. High 10, Low 8, Close 9.5 gives 0.5, so half the bar's volume counts as
             // buying. A bar with no range contributes zero flow.
-            mfVolume[0] = range * Volume[0];
+            mfVolume[0] = mfMultiplier * Volume[0];
             adLine[0] = (CurrentBar == 0 ? 0 : adLine[1]) + mfVolume[0];
             
             // The summing loop reaches pressureLen − 1 bars back and the EMA reads the previous
@@ -201,17 +200,17 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             
             // Calculate Pressure
-            double posFlow = 0, volSum = 0;
+            double netFlow = 0, volSum = 0;
             for (int i = 0; i < pressureLen; i++)
             {
-                posFlow += mfVolume[i];
+                netFlow += mfVolume[i];
                 volSum += Volume[i];
             }
             // Each bar's flow lies within ± its own volume, so the ratio stays in −1..1 and the
             // plot in −100..100. Volumes 100 and 300 with multipliers 0.5 and −1 give (50 − 300) /
             // 400 = −0.625, plotted as −62.5. A window with no volume reads 0 instead of dividing
             // by zero.
-            double rawPressure = volSum != 0 ? posFlow / volSum : 0;
+            double rawPressure = volSum != 0 ? netFlow / volSum : 0;
             pressure[0] = rawPressure * 100;
             
             // EMA smoothing
@@ -234,17 +233,17 @@ namespace NinjaTrader.NinjaScript.Indicators
                 
                 // Color by sign and direction: brighter when pressure is rising
                 bool pressureAbove = pressureSmooth[0] > 0;
-                // Despite the name, this means rising versus the previous bar. Below zero, rising
-                // is drawn DeepPink and falling Magenta.
-                bool pressureLarge = pressureSmooth[0] > pressureSmooth[1];
+                // Rising versus the previous bar. Below zero, rising is drawn DeepPink and falling
+                // Magenta.
+                bool pressureRising = pressureSmooth[0] > pressureSmooth[1];
                 
                 if (pressureAbove)
                 {
-                    PlotBrushes[0][0] = pressureLarge ? Brushes.Cyan : Brushes.DarkCyan;
+                    PlotBrushes[0][0] = pressureRising ? Brushes.Cyan : Brushes.DarkCyan;
                 }
                 else
                 {
-                    PlotBrushes[0][0] = pressureLarge ? Brushes.DeepPink : Brushes.Magenta;
+                    PlotBrushes[0][0] = pressureRising ? Brushes.DeepPink : Brushes.Magenta;
                 }
                 
                 // MA coloring
@@ -300,7 +299,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                                 highPriceVal = High[i];
                                 highPressVal = pressureSmooth[i];
                             }
-                            else if (prevHighPivot < 0 && i - highPivot > 5)
+                            else if (prevHighPivot < 0 && i - highPivot > pivotLeft)
                             {
                                 prevHighPivot = i;
                                 prevHighPriceVal = High[i];
@@ -344,7 +343,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                                 lowPriceVal = Low[i];
                                 lowPressVal = pressureSmooth[i];
                             }
-                            else if (prevLowPivot < 0 && i - lowPivot > 5)
+                            else if (prevLowPivot < 0 && i - lowPivot > pivotLeft)
                             {
                                 prevLowPivot = i;
                                 prevLowPriceVal = Low[i];
@@ -428,7 +427,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 
                 textFormat = new TextFormat(Core.Globals.DirectWriteFactory, 
                     "Consolas", 
-                    25f) { };
+                    25f);
             }
         }
 
