@@ -127,8 +127,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// Initialize indicators
 				baseline = EMA(Close, baselineLen);
 				atrIndicator = ATR(21);
-				// atrSmooth uses primary ATR values (via ISeries<double>), not caller strategy's primary series
-				atrSmooth = EMA((ISeries<double>)atrIndicator, 10);
+				// atrSmooth uses primary ATR values, not caller strategy's primary series
+				atrSmooth = EMA(atrIndicator, 10);
 			}
 		}
 
@@ -151,12 +151,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 				return;
 
 			// Calculate chop ratio
-			double slopeAbs = baseline[0] - baseline[slopeLen];
+			double baselineSlope = baseline[0] - baseline[slopeLen];
 			double atr = atrSmooth[0];
 			// The ratio is the baseline's move over slopeLen bars, measured in smoothed ATRs. If
 			// the baseline rose 0.5 over 3 bars and ATR is 10, the ratio is 0.05, which counts as
 			// chop on Normal (0.05 ≤ 0.10). A zero ATR gives a ratio of 0, which is also chop.
-			double chopRatio = Math.Abs(atr != 0 ? (slopeAbs / atr) : 0);
+			double chopRatio = Math.Abs(atr != 0 ? (baselineSlope / atr) : 0);
 
 			// State classification
 			bool isChop = chopRatio <= chopThreshold;
@@ -338,17 +338,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (!licenseValid)
 				{
 					using (SharpDX.DirectWrite.TextFormat errFormat = new SharpDX.DirectWrite.TextFormat(Core.Globals.DirectWriteFactory, "Arial", 24))
-					using (SharpDX.Direct2D1.SolidColorBrush bgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(40, 0, 0, 240)))
-					using (SharpDX.Direct2D1.SolidColorBrush borderBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 80, 80, 255)))
-					using (SharpDX.Direct2D1.SolidColorBrush msgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 100, 100, 255)))
-					using (SharpDX.Direct2D1.SolidColorBrush textBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 50, 50, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush bgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(40, 0, 0, 240)))
+					using (SharpDX.Direct2D1.SolidColorBrush borderBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 80, 80, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush msgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 100, 100, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush textBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 50, 50, 255)))
 					{
 						float boxW = 500f;
 						float boxH = 120f;
 						// The box is centred on the panel. On a panel narrower than 500 px, boxX
 						// goes negative and the box is clipped on both sides.
-						float boxX = (float)((ChartPanel.W - boxW) / 2f);
-						float boxY = (float)((ChartPanel.H - boxH) / 2f);
+						float boxX = (ChartPanel.W - boxW) / 2f;
+						float boxY = (ChartPanel.H - boxH) / 2f;
 
 						RenderTarget.FillRectangle(new SharpDX.RectangleF(boxX, boxY, boxW, boxH), bgBrush);
 						RenderTarget.DrawRectangle(new SharpDX.RectangleF(boxX, boxY, boxW, boxH), borderBrush, 3f);

@@ -449,17 +449,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (!licenseValid)
 				{
 					using (SharpDX.DirectWrite.TextFormat errFormat = new SharpDX.DirectWrite.TextFormat(Core.Globals.DirectWriteFactory, "Arial", 24))
-					using (SharpDX.Direct2D1.SolidColorBrush bgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(40, 0, 0, 240)))
-					using (SharpDX.Direct2D1.SolidColorBrush borderBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 80, 80, 255)))
-					using (SharpDX.Direct2D1.SolidColorBrush msgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 100, 100, 255)))
-					using (SharpDX.Direct2D1.SolidColorBrush textBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, (SharpDX.Color4)new SharpDX.Color(255, 50, 50, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush bgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(40, 0, 0, 240)))
+					using (SharpDX.Direct2D1.SolidColorBrush borderBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 80, 80, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush msgBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 100, 100, 255)))
+					using (SharpDX.Direct2D1.SolidColorBrush textBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color(255, 50, 50, 255)))
 					{
 						float boxW = 500f;
 						float boxH = 120f;
 						// The box is centred on the panel, and it is clipped on panels smaller
 						// than 500×120.
-						float boxX = (float)((ChartPanel.W - boxW) / 2f);
-						float boxY = (float)((ChartPanel.H - boxH) / 2f);
+						float boxX = (ChartPanel.W - boxW) / 2f;
+						float boxY = (ChartPanel.H - boxH) / 2f;
 
 						RenderTarget.FillRectangle(new SharpDX.RectangleF(boxX, boxY, boxW, boxH), bgBrush);
 						RenderTarget.DrawRectangle(new SharpDX.RectangleF(boxX, boxY, boxW, boxH), borderBrush, 3f);
