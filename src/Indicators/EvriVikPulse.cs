@@ -55,6 +55,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		// Constants
 		private const int atrSmoothLen = 10;
+		private const int maxStreakLen = 10;
 		private const int minSamples = 50;
 		private const int minTrendSamples = 20;
 
@@ -62,7 +63,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		private int upStreak;
 		private int downStreak;
 		/// <summary>
-		/// Indexed by streak length 1..atrSmoothLen. Index 0 is never written because counting only
+		/// Indexed by streak length 1..maxStreakLen. Index 0 is never written because counting only
 		/// happens when a streak is above 0.
 		/// </summary>
 		private int[] streakContUp;     // How many times continued
@@ -323,10 +324,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 				trendDirection = 0;
 
 				// Initialize arrays
-				streakContUp = new int[atrSmoothLen + 1];
-				streakTotalUp = new int[atrSmoothLen + 1];
-				streakContDn = new int[atrSmoothLen + 1];
-				streakTotalDn = new int[atrSmoothLen + 1];
+				streakContUp = new int[maxStreakLen + 1];
+				streakTotalUp = new int[maxStreakLen + 1];
+				streakContDn = new int[maxStreakLen + 1];
+				streakTotalDn = new int[maxStreakLen + 1];
 
 				// Initialize lists
 				trendDurationsUp = new List<int>();
@@ -515,14 +516,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 					{
 						// Streaks of 10 or more all share bucket 10, so its rate is the chance of
 						// continuing from any length of 10 or more.
-						int key = Math.Min(prevUpStreak, atrSmoothLen);
+						int key = Math.Min(prevUpStreak, maxStreakLen);
 						streakTotalUp[key]++;
 						if (barUp) streakContUp[key]++;  // Did it CONTINUE?
 					}
 
 					if (prevDownStreak > 0)
 					{
-						int key = Math.Min(prevDownStreak, atrSmoothLen);
+						int key = Math.Min(prevDownStreak, maxStreakLen);
 						streakTotalDn[key]++;
 						if (barDn) streakContDn[key]++;  // Did it CONTINUE?
 					}
@@ -577,8 +578,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// The denominator depends only on momLength. For 20 it is 20·2470 − 190² = 13300, and
 			// it is nonzero for any momLength of 2 or more.
-			double Slope = ((momLength * sumXY) - (sumX * sumY)) / ((momLength * sumX2) - (sumX * sumX));
-			slope = Slope;
+			slope = ((momLength * sumXY) - (sumX * sumY)) / ((momLength * sumX2) - (sumX * sumX));
 
 			intercept = (sumY - slope * sumX) / momLength;
 
@@ -644,8 +644,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 		/// </summary>
 		private double GetStreakContRate(bool isUp, int streak)
 		{
-			// Cap at atrSmoothLen (array bounds safety)
-			int key = Math.Min(streak, atrSmoothLen);
+			// Cap at maxStreakLen (array bounds safety)
+			int key = Math.Min(streak, maxStreakLen);
 			int total;
 			if (isUp)
 			{
@@ -666,7 +666,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		// Pine: hasEnoughSamples = streakTotal >= minSamples
 		private bool HasEnoughSamplesFor(bool isUp, int streak)
 		{
-			int key = Math.Min(streak, atrSmoothLen);
+			int key = Math.Min(streak, maxStreakLen);
 			int total = isUp ? streakTotalUp[key] : streakTotalDn[key];
 			return total >= minSamples;
 		}
@@ -686,7 +686,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			int validStreaks = 0;
 
 			// Sum probability-weighted lengths for streaks with sufficient data
-			for (int streak = 1; streak <= atrSmoothLen; streak++)
+			for (int streak = 1; streak <= maxStreakLen; streak++)
 			{
 				double contRate = GetStreakContRate(isUp, streak);
 				bool hasEnoughSamples = HasEnoughSamplesFor(isUp, streak);
@@ -811,11 +811,11 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Cache squeeze state
 			// Pine: bbLength = 20, bbMult = 2.0, kcLength = 20, kcMult = 1.5
-			double stdev = CalculateStdDev(Close, 20) * 2;
+			double stdev = CalculateStdDev(Close, bbLength) * bbMult;
 			double sqzBBUpper = bbBasis[0] + stdev;
 			double sqzBBLower = bbBasis[0] - stdev;
-			double sqzKCUpper = kcBasis[0] + kcRange[0] * 1.5;
-			double sqzKCLower = kcBasis[0] - kcRange[0] * 1.5;
+			double sqzKCUpper = kcBasis[0] + kcRange[0] * kcMult;
+			double sqzKCLower = kcBasis[0] - kcRange[0] * kcMult;
 			// The squeeze is on only when both Bollinger bands sit strictly inside the Keltner
 			// channel.
 			cachedSqzOn = sqzBBLower > sqzKCLower && sqzBBUpper < sqzKCUpper;
@@ -827,10 +827,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 			cachedCurrStreak = upStreak > 0 ? upStreak : (downStreak > 0 ? -downStreak : 0);
 			int absStreak = Math.Abs(cachedCurrStreak);
 			bool streakUp   = cachedCurrStreak > 0;
-			bool streakFlatCache = cachedCurrStreak == 0;
+			bool streakFlat = cachedCurrStreak == 0;
 			// Pine: hasEnoughSamples = streakTotal >= minSamples (AND condition, not OR)
 			// Calculate actual samples for the current streak
-			int cacheKey = Math.Min(absStreak, atrSmoothLen);
+			int cacheKey = Math.Min(absStreak, maxStreakLen);
 			// A flat streak gets 0 samples, so every streak-dependent value below stays NaN or 0.
 			int samplesForCurrentStreak = (cachedCurrStreak > 0) ? streakTotalUp[cacheKey] :
 			                               (cachedCurrStreak < 0) ? streakTotalDn[cacheKey] : 0;
@@ -840,7 +840,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			cachedStreakContProb = double.NaN;
 			if (cachedCurrStreak != 0 && samplesForCurrentStreak >= minSamples)
 			{
-				int key = Math.Min(absStreak, atrSmoothLen);
+				int key = Math.Min(absStreak, maxStreakLen);
 				if (cachedCurrStreak > 0)
 					cachedStreakContProb = streakTotalUp[key] > 0 ?
 						((double)streakContUp[key] / streakTotalUp[key]) * 100.0 : double.NaN;
@@ -852,7 +852,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// Cache P[reach 5] and P[reach 7] (cumulative continuation probabilities)
 			cachedPReach5 = double.NaN;
 			cachedPReach7 = double.NaN;
-			if (!streakFlatCache && absStreak >= 1 && absStreak < 5)
+			if (!streakFlat && absStreak >= 1 && absStreak < 5)
 			{
 				// Starts at 100 so the product comes out as a percent. Example: from streak 2,
 				// rates of 60%, 50% and 50% at lengths 2, 3 and 4 give 15%. Any length without
@@ -874,7 +874,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (computeP5)
 					cachedPReach5 = pReach5;
 			}
-			if (!streakFlatCache && absStreak >= 1 && absStreak < 7)
+			if (!streakFlat && absStreak >= 1 && absStreak < 7)
 			{
 				double pReach7 = 100.0;
 				bool computeP7 = true;
@@ -896,7 +896,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Cache HTF alignment
 			int alignedCount = 0;
-			if (!streakFlatCache && htfDataReady)
+			if (!streakFlat && htfDataReady)
 			{
 				if (streakUp)
 				{
@@ -915,7 +915,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Cache momentum confirmation score (Pine: momentumScore = consistencyScore + strengthScore + accelerationScore)
 			int confirmScore = 0;
-			if (!streakFlatCache)
+			if (!streakFlat)
 			{
 				bool consistencyOk = (streakUp && cachedMomPositive) ||
 				                      (cachedCurrStreak < 0 && cachedMomNegative);
@@ -929,7 +929,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Cache termination pressure (Pine: termPressure formula)
 			cachedTermPressure = double.NaN;
-			if (!streakFlatCache && streakHasEnoughSamples && !double.IsNaN(cachedStreakContProb))
+			if (!streakFlat && streakHasEnoughSamples && !double.IsNaN(cachedStreakContProb))
 			{
 				// The chance of the streak ending, scaled up by opposing momentum, weak HTF
 				// agreement or a squeeze, and scaled down by support. Example: a 60% continuation
@@ -966,7 +966,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			// Cache quant score (market structure confirmation: term < 40, market bias aligned, run within expected)
 			cachedQuantScore = 0;
-			if (!streakFlatCache)
+			if (!streakFlat)
 			{
 				if (!double.IsNaN(cachedTermPressure) && cachedTermPressure < 40)
 					cachedQuantScore++;
@@ -1241,8 +1241,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					rowCount++;
 
 					// Volume
-					SharpDX.Color volColor = volRatio >= 1.5 ? viperLime : (volRatio >= 1.0 ? viperYellow : viperRed);
-					string volCondition = volRatio >= 1.5 ? "HIGH" : (volRatio >= 1.0 ? "NORMAL" : "LOW");
+					SharpDX.Color volColor = volRatio >= highVolThreshold ? viperLime : (volRatio >= 1.0 ? viperYellow : viperRed);
+					string volCondition = volRatio >= highVolThreshold ? "HIGH" : (volRatio >= 1.0 ? "NORMAL" : "LOW");
 					DrawTableRow(rt, textFormat, templateX, templateY + rowCount * rowHeight, "Volume:",
 						volCondition + " (" + volRatio.ToString("F1") + "x)", viperWhite, volColor, timRowWidth);
 					rowCount++;
@@ -1401,14 +1401,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// Render streak-based probability table
 				if (ShowStreakTable)
 				{
-					float streakTableX = streakRowWidth;
 					// Row 0 is the header, rows 1..10 are the streak levels, row 11 is YOU and row
 					// 12 is Next. The 14-row height leaves padding below.
 					float streakTableHeight = 14 * rowHeight + 20;
 
 					// Position based on selection
 					float streakTemplateX = StreakTablePosition == EvriVikPulseTablePosition.TopLeft || StreakTablePosition == EvriVikPulseTablePosition.BottomLeft ?
-						10 : ChartPanel.W - streakTableX - 10;
+						10 : ChartPanel.W - streakRowWidth - 10;
 					float streakTemplateY = StreakTablePosition == EvriVikPulseTablePosition.TopLeft || StreakTablePosition == EvriVikPulseTablePosition.TopRight ?
 						30 : ChartPanel.H - streakTableHeight - 10;
 
@@ -1423,8 +1422,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					using (SolidColorBrush bg = new SolidColorBrush(rt, new SharpDX.Color(0, 0, 0, 220)))
 					using (SolidColorBrush border = new SolidColorBrush(rt, new SharpDX.Color(0, 255, 255, 128)))
 					{
-						rt.FillRectangle(new RectangleF(streakTemplateX - 5, streakTemplateY - 5, streakTableX + 10, streakTableHeight), bg);
-						rt.DrawRectangle(new RectangleF(streakTemplateX - 5, streakTemplateY - 5, streakTableX + 10, streakTableHeight), border, 2);
+						rt.FillRectangle(new RectangleF(streakTemplateX - 5, streakTemplateY - 5, streakRowWidth + 10, streakTableHeight), bg);
+						rt.DrawRectangle(new RectangleF(streakTemplateX - 5, streakTemplateY - 5, streakRowWidth + 10, streakTableHeight), border, 2);
 					}
 
 					// Title with proper column alignment using DrawStreakTableRow
@@ -1436,8 +1435,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						viperCyan, viperCyan, viperMagenta, viperWhite,
 						streakCol1Width, streakCol2Width, streakCol3Width, streakCol4Width);
 
-					// Streak probability table (streaks 1-10, capped at atrSmoothLen)
-					for (int streakLvl = 1; streakLvl <= atrSmoothLen; streakLvl++)
+					// Streak probability table (streaks 1-10, capped at maxStreakLen)
+					for (int streakLvl = 1; streakLvl <= maxStreakLen; streakLvl++)
 					{
 						// Row y uses the streak level directly, so the level count must stay at or
 						// below 10 to keep clear of the YOU row at 11.
@@ -1492,7 +1491,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						if (isCurrent)
 						{
 							using (SolidColorBrush rowBg = new SolidColorBrush(rt, new SharpDX.Color(50, 50, 100, 200)))
-								rt.FillRectangle(new RectangleF(streakTemplateX - 3, rowY - 2, streakTableX + 6, rowHeight), rowBg);
+								rt.FillRectangle(new RectangleF(streakTemplateX - 3, rowY - 2, streakRowWidth + 6, rowHeight), rowBg);
 						}
 
 						// Use DrawStreakTableRow for proper column alignment
@@ -1506,8 +1505,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					}
 
 					// Current streak
-					float separatorY = streakTemplateY + 11 * rowHeight;
-					DrawStreakTableRow(rt, textFormat, streakTemplateX, separatorY,
+					float youY = streakTemplateY + 11 * rowHeight;
+					DrawStreakTableRow(rt, textFormat, streakTemplateX, youY,
 						"YOU:",
 						absStreak.ToString() + " " + currDir,
 						"",
