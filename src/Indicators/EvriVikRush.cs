@@ -160,14 +160,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             
             // Apply smoothing
             double smoothed = 0;
-            for (int k = 0; k < smoothing; k++)
-            {
-                // The sum is a plain average of the last 'smoothing' momentum values written since
-                // the warm-up, e.g. Normal averages 3 bars.
-                if (CurrentBar - k >= warmUp)
-                    smoothed += momentum[k];
-            }
-            momSmoothed[0] = smoothed / Math.Min(smoothing, CurrentBar - warmUp + 1);
+            // The sum is a plain average of the last 'smoothing' momentum values written since the
+            // warm-up, e.g. Normal averages 3 bars.
+            int momCount = Math.Min(smoothing, CurrentBar - warmUp + 1);
+            for (int k = 0; k < momCount; k++)
+                smoothed += momentum[k];
+            momSmoothed[0] = smoothed / momCount;
             zeroSeries[0] = 0;
             // Positive/Negative values
             positiveMom[0] = momSmoothed[0] > 0 ? momSmoothed[0] : 0;
